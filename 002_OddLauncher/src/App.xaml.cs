@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace OddLauncher;
+
+public partial class App : Application { }
