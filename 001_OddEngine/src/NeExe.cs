@@ -16,7 +16,7 @@ public sealed class NeSeg
 /// <summary>
 /// A New Executable (.EXE) image: table parsing, segment loading, fixup resolution.
 /// </summary>
-public sealed class Ne
+public sealed class NeExecutable
 {
     /// <summary>
     /// ImportSelector is below SelectorOf(0) = 263, so an import never shares a selector with a
@@ -37,7 +37,7 @@ public sealed class Ne
     Dictionary<(string, string, bool), int> impIndex = new();
     readonly int imptab;
 
-    public Ne(byte[] d)
+    public NeExecutable(byte[] d)
     {
         Image = d;
         // The 32-bit value at 0x3C gives the offset of the NE header.

@@ -221,7 +221,7 @@ public static class BreedEdits
         // its own entry.
         int i = tl.FindIndex(t => t.Path.Equals(gamePath, StringComparison.OrdinalIgnoreCase) && t.Single == single);
         if (i >= 0) return i;
-        m.Lnz.AppendRow("Texture List", gamePath + " " + (single ? "1" : "0"), blankLineBefore: true);
+        m.Lnz.AppendRow("Texture List", gamePath + " " + (single ? "1" : "0"), textRows: true);
         m.Pose();
         // tl was read before the append, so its old count is the new entry's index.
         return tl.Count;

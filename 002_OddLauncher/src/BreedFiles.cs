@@ -153,7 +153,7 @@ public static class BreedFiles
         var data = File.ReadAllBytes(odd);
         if (!NeFile.Resources(data).TryGetValue(("LNZ", name), out var at)) return false;
         // TrimEnd drops the resource's trailing NUL padding.
-        var young = Lnz.Parse(System.Text.Encoding.Latin1.GetString(data, at.Offset, at.Length).TrimEnd('\0').Replace("\r\n", "\n"));
+        var young = Lnz.Parse(System.Text.Encoding.Latin1.GetString(data, at.Off, at.Len).TrimEnd('\0').Replace("\r\n", "\n"));
 
         var ba = adult.Rows("Ballz Info"); var by = young.Rows("Ballz Info");
         // Only rows both LNZs have are touched, and only their first 8 columns. A short young row

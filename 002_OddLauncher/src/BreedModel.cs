@@ -33,7 +33,7 @@ public sealed class BreedModel
     public SortedDictionary<int, string> GroupLabels()
     {
         var groups = new SortedDictionary<int, string>();
-        var rows = Lnz.Sections.LastOrDefault(s => s.Name.Equals("Add Ball", StringComparison.OrdinalIgnoreCase)).Rows;
+        var rows = Lnz.Sections.LastOrDefault(s => s.Name.Equals("Add Ball", StringComparison.OrdinalIgnoreCase)).Lines;
         // With no [Add Ball] section there are no groups.
         if (rows == null)
             return groups;
@@ -337,7 +337,7 @@ public sealed class BreedModel
     private List<Tex> LoadTextures()
     {
         var textures = new List<Tex>();
-        var rows = Lnz.Sections.LastOrDefault(s => s.Name.Equals("Texture List", StringComparison.OrdinalIgnoreCase)).Rows;
+        var rows = Lnz.Sections.LastOrDefault(s => s.Name.Equals("Texture List", StringComparison.OrdinalIgnoreCase)).Lines;
         if (rows == null)
             return textures;
         foreach (var raw in rows)

@@ -67,9 +67,9 @@ public static class BreedText
         var res = NeFile.Resources(d);
         string? code = res.Keys.Where(k => k.Item1 == "TAG").Select(k => k.Item2).FirstOrDefault();
         if (code == null || !res.TryGetValue(("FLM", code), out var f)) return null;
-        int len = Math.Min(f.Size, d.Length - f.Offset);
-        while (len > 0 && d[f.Offset + len - 1] == 0) len--;
-        return Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(d.AsSpan(f.Offset, len)));
+        int len = Math.Min(f.Len, d.Length - f.Off);
+        while (len > 0 && d[f.Off + len - 1] == 0) len--;
+        return Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(d.AsSpan(f.Off, len)));
     }
 
     /// <summary>Copies the whole floater animation from one .odd into another, as it stands.</summary>

@@ -348,7 +348,7 @@ public sealed class EditorWindow : Window
         textureBox.Items.Add(new ComboBoxItem { Content = "None (plain colour)", Tag = -1 });
         var list = model.Lnz.TextureList();
         for (int i = 0; i < list.Count; i++)
-            textureBox.Items.Add(new ComboBoxItem { Content = $"{i}: {Path.GetFileNameWithoutExtension(list[i].path)}{(list[i].tint ? "  (tinted with the ball colour)" : "")}", Tag = i });
+            textureBox.Items.Add(new ComboBoxItem { Content = $"{i}: {Path.GetFileNameWithoutExtension(list[i].Path)}{(list[i].Single ? "  (tinted with the ball colour)" : "")}", Tag = i });
         // Also the game's own textures, so a breed can use them without bundling a file.
         string game = Path.Combine(BreedStore.GameDir, "ART", "TEXTURES");
         if (Directory.Exists(game))
@@ -361,7 +361,7 @@ public sealed class EditorWindow : Window
                 string gamePath = "\\art\\textures\\" + Path.GetFileName(f).ToLowerInvariant();
                 // Leaves out game textures the breed already lists untinted under the same file
                 // name. A tinted copy does not count, so the plain one is still offered.
-                if (list.Any((t) => !t.tint && Path.GetFileName(t.path).Equals(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase))) continue;
+                if (list.Any((t) => !t.Single && Path.GetFileName(t.Path).Equals(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase))) continue;
                 // The header's Tag of -2 never equals a texture number or the -1 of "None", so it
                 // can never be selected by the lookup below.
                 if (first) { textureBox.Items.Add(new ComboBoxItem { Content = "--- more textures from the game's art folder ---", IsEnabled = false, Tag = -2 }); first = false; }
@@ -903,7 +903,7 @@ public sealed class EditorWindow : Window
             // An exception at any step below leaves Dirty set and reports the failure instead.
             BreedFiles.Write(model.Path, model.Code, model.Lnz.Text, nameBox.Text);
             // Pack the textures the breed uses into its file.
-            int moved = BreedTextures.EmbedUsed(model.Path, model.Lnz.TextureList().Select((t) => t.path));
+            int moved = BreedTextures.EmbedUsed(model.Path, model.Lnz.TextureList().Select((t) => t.Path));
             string infoNote = infoTab?.Write(model.Path, model.Code) ?? "";
             infoTab?.Saved(model.Path);
             string movedNote = moved > 0 ? $" (with {moved} texture{(moved == 1 ? "" : "s")} packed into the breed file)" : "";

@@ -29,8 +29,8 @@ public sealed class Egg
             return null;
         return new Egg
         {
-            Flh = d.AsSpan(flh.Offset, Math.Min(flh.Size, d.Length - flh.Offset)).ToArray(),
-            Flm = d.AsSpan(flm.Offset, Math.Min(flm.Size, d.Length - flm.Offset)).ToArray(),
+            Flh = d.AsSpan(flh.Off, Math.Min(flh.Len, d.Length - flh.Off)).ToArray(),
+            Flm = d.AsSpan(flm.Off, Math.Min(flm.Len, d.Length - flm.Off)).ToArray(),
         };
     }
 

@@ -190,7 +190,7 @@ public sealed class Lnz
     }
 
     // the [Texture List] rows as (file name, second field is "1")
-    public List<(string Name, bool HasColor)> TextureList()
+    public List<(string Path, bool Single)> TextureList()
     {
         var list = new List<(string, bool)>();
         var sec = Sections.LastOrDefault(s => s.Name.Equals("Texture List", StringComparison.OrdinalIgnoreCase));

@@ -33,7 +33,7 @@ public static class NeFile
     /// Resource type/id -> (offset, length), both already shifted by the table's
     /// alignment shift.
     /// </summary>
-    public static Dictionary<(string, string), (int Off, int Len)> Resources(byte[] d)
+    public static Dictionary<(string Type, string Id), (int Off, int Len)> Resources(byte[] d)
     {
         var res = new Dictionary<(string, string), (int, int)>();
         int ne = BitConverter.ToInt32(d, 0x3C);
