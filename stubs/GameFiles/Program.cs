@@ -20,5 +20,8 @@ public static class Program
     {
         Directory.CreateDirectory(dir);
         File.WriteAllBytes(Path.Combine(dir, "ODDBALLZ.WAD"), Wad.Build());
+        File.WriteAllBytes(Path.Combine(dir, "ODDZREZ.DLL"), Art.Dll());
+        Art.Textures(Path.Combine(dir, "ART", "TEXTURES"));
+        Breeds.Write(Path.Combine(dir, "Eggz"));
     }
 }
