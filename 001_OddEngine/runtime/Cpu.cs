@@ -5,7 +5,7 @@ using System;
 
 namespace Recomp;
 
-public static unsafe class Cpu
+public static class Cpu
 {
     // ---------- registers ----------
 
