@@ -12,9 +12,17 @@ static class Stand
         return dir;
     });
 
+    /// <summary>The run's scratch folders; the next run removes them.</summary>
+    static readonly Lazy<string> Scratch = new(() =>
+    {
+        var d = Path.Combine(Path.GetTempPath(), "oddtests");
+        if (Directory.Exists(d)) Directory.Delete(d, true);
+        return d;
+    });
+
     public static string Temp()
     {
-        var d = Path.Combine(Path.GetTempPath(), "oddtest" + Guid.NewGuid().ToString("N"));
+        var d = Path.Combine(Scratch.Value, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }

@@ -27,7 +27,7 @@ public sealed class OptionsDialog : Window
         if (gameRunning)
             panel.Children.Add(new TextBlock
             {
-                Text = "Oddballz is running: the change applies the next time it starts.",
+                Text = "The game is running: the change applies the next time it starts.",
                 Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8)
             });
 
