@@ -91,7 +91,8 @@ public class StoreTests
         NewRoot();
         var folder = Get("ZOTT").Folder;
         File.WriteAllText(Path.Combine(folder, "ZOTT.INI"), "[ODDBALLZ]\r\nBrand New Egg=0\r\n");
-        Assert.Equal(2, BreedStore.ResetPet(Get("ZOTT"), false));
+        File.WriteAllText(Path.Combine(folder, "ZT.sav.before-edit"), "an earlier save");
+        Assert.Equal(3, BreedStore.ResetPet(Get("ZOTT"), false));
         var zott = Get("ZOTT");
         Assert.False(zott.Hatched);
         Assert.Equal(new[] { "ZOTT.INI", "ZOTT.odd" }, Directory.GetFiles(folder).Select(Path.GetFileName).Order());

@@ -131,8 +131,7 @@ public static class BreedStore
         foreach (var f in Directory.GetFiles(b.Folder))
         {
             string name = Path.GetFileName(f);
-            if (!Path.GetFileNameWithoutExtension(name).Equals(code, StringComparison.OrdinalIgnoreCase)
-                || own.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
+            if (!name.StartsWith(code + ".", StringComparison.OrdinalIgnoreCase) || own.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
             if (backup) Recycle(f); else File.Delete(f);
             n++;
         }
