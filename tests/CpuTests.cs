@@ -81,6 +81,50 @@ public class CpuTests
     }
 
     [Fact]
+    public void BcdBorrowAndSignedDivideOverflow()
+    {
+        // das of 00h with AF set borrows: FAh, CF, AF, SF and PF set
+        setflags(0x10); al = 0x00; das();
+        Assert.Equal(0xFAu, al); Assert.Equal(0x95u, getflags() & 0xD5);
+        dx = 0x8000; ax = 0; Assert.Contains("divide error", Assert.Throws<GameError>(() => idiv16(0xFFFF)).Message);
+        edx = 0x80000000; eax = 0; Assert.Contains("divide error", Assert.Throws<GameError>(() => idiv32(0xFFFFFFFF)).Message);
+    }
+
+    static uint FpuAt => lin(0x11F, 0x400);
+    static void Load(double v) { BitConverter.GetBytes(v).CopyTo(Mem, FpuAt); Fpu.Mem(0xDD, 0x06, FpuAt); }
+    static double Store() { Fpu.Mem(0xDD, 0x1E, FpuAt); return BitConverter.ToDouble(Mem, (int)FpuAt); }
+    static void LoadExt(ushort se, ulong mant)
+    {
+        BitConverter.GetBytes(mant).CopyTo(Mem, FpuAt); BitConverter.GetBytes(se).CopyTo(Mem, FpuAt + 8);
+        Fpu.Mem(0xDB, 0x2E, FpuAt);
+    }
+    static string StoreExt() { Fpu.Mem(0xDB, 0x3E, FpuAt); return $"{BitConverter.ToUInt16(Mem, (int)FpuAt + 8):X4}:{BitConverter.ToUInt64(Mem, (int)FpuAt):X16}"; }
+    static uint StatusWord() { Fpu.Reg(0xDF, 0xE0); return ax; }
+
+    [Fact]
+    public void FpuEdgesGiveTheX87Results()
+    {
+        Fpu.Reg(0xDB, 0xE3);                                     // fninit
+        Load(0.5); Load(3.0); Fpu.Reg(0xD9, 0xF8);               // fprem: quotient 6
+        Assert.Equal(0x7100u, StatusWord());
+        Assert.Equal(0.0, Store()); Store();
+        Load(9223372036854775808.0); Fpu.Mem(0xDF, 0x3E, FpuAt); // fistp m64 of 2^63
+        Assert.Equal(0x8000000000000000UL, BitConverter.ToUInt64(Mem, (int)FpuAt));
+        Load(double.PositiveInfinity); Assert.Equal("7FFF:8000000000000000", StoreExt());
+        Load(double.Epsilon); Assert.Equal("3BCD:8000000000000000", StoreExt());
+        LoadExt(0x7FFF, 0xC000000000000000); Assert.True(double.IsNaN(Store()));
+        LoadExt(0x3C01, 0x8000000000000000); Assert.Equal(2.2250738585072014e-308, Store());
+        LoadExt(0x3BD1, 0x8000000000000000); Assert.Equal(16 * double.Epsilon, Store());
+        Load(9223372036854775808.0); Fpu.Reg(0xD9, 0xFE);        // fsin out of range: unchanged, C2
+        Assert.Equal(0x400u, StatusWord() & 0x400); Assert.Equal(9223372036854775808.0, Store());
+        Load(1); Fpu.Reg(0xD9, 0xFF);                            // fcos in range clears C2
+        Assert.Equal(0u, StatusWord() & 0x400); Assert.Equal(Math.Cos(1), Store());
+        Load(double.PositiveInfinity); Fpu.Reg(0xD9, 0xF2);      // fptan of inf pushes a NaN
+        Assert.True(double.IsNaN(Store())); Store();
+        Assert.Equal(0u, StatusWord() & 0x3800);
+    }
+
+    [Fact]
     public void FpuRoundsHalfToEven()
     {
         uint at = lin(0x11F, 0x300);

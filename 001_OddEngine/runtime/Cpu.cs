@@ -197,13 +197,13 @@ public static class Cpu
     public static void idiv16(uint x)
     {
         int d = (short)x; if (d == 0) throw DivideError();
-        int n = (int)(dx << 16 | ax), q = n / d; if (q != (short)q) throw DivideError();
+        long n = (int)(dx << 16 | ax), q = n / d; if (q != (short)q) throw DivideError();
         dx = (uint)(n % d); ax = (uint)q;
     }
     public static void idiv32(uint x)
     {
         long d = (int)x; if (d == 0) throw DivideError();
-        long n = (long)((ulong)edx << 32 | eax), q = n / d; if (q != (int)q) throw DivideError();
+        Int128 n = (long)((ulong)edx << 32 | eax), q = n / d; if (q != (int)q) throw DivideError();
         edx = (uint)(n % d); eax = (uint)q;
     }
 
@@ -333,8 +333,8 @@ public static class Cpu
     public static void das()
     {
         uint old = al; bool c = cf;
-        if ((al & 0xF) > 9 || af) { al = al - 6; af = true; } else af = false;
-        if (old > 0x99 || c) { al = al - 0x60; cf = true; } else cf = false;
+        if ((al & 0xF) > 9 || af) { cf = c || al < 6; al = al - 6; af = true; } else { af = false; cf = false; }
+        if (old > 0x99 || c) { al = al - 0x60; cf = true; }
         Szp(al, 8);
     }
 

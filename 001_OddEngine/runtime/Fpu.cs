@@ -11,7 +11,7 @@ public static class Fpu
 {
     static readonly double[] St = new double[8];
     static int top;
-    /// <summary>The status word without its TOP field (C0 bit 8, C2 bit 10, C3 bit 14).</summary>
+    /// <summary>The status word without its TOP field (C0 bit 8, C1 bit 9, C2 bit 10, C3 bit 14).</summary>
     static uint status;
     static uint control = 0x037F;
 
@@ -30,10 +30,20 @@ public static class Fpu
     static double ReadExt(uint l)
     {
         ulong mant = BitConverter.ToUInt64(Cpu.Mem, (int)l);
-        int se = U16(l + 8), exp = se & 0x7FFF;
+        int se = U16(l + 8), exp = se & 0x7FFF, s = 15372 - exp;
         if (exp == 0 && mant == 0) return (se & 0x8000) != 0 ? -0.0 : 0.0;
-        double v = mant * Math.Pow(2, exp - 16383 - 63);
+        double v = exp == 0x7FFF
+            ? BitConverter.Int64BitsToDouble(0x7FFL << 52 | (long)(mant << 1 >> 12) | (mant << 1 != 0 ? 1L << 51 : 0))
+            : s < 12 ? Math.ScaleB(mant, exp - 16383 - 63) : BitConverter.Int64BitsToDouble((long)Subnormal(mant, s));
         return (se & 0x8000) != 0 ? -v : v;
+    }
+
+    /// <summary>mant / 2^s rounded to nearest even: the bits of a double below the normal range.</summary>
+    static ulong Subnormal(ulong mant, int s)
+    {
+        if (s > 64) return 0;
+        ulong q = s == 64 ? 0 : mant >> s, rest = mant - (q << s), half = 1UL << (s - 1);
+        return rest > half || rest == half && (q & 1) != 0 ? q + 1 : q;
     }
 
     static void WriteExt(uint l, double v)
@@ -41,10 +51,11 @@ public static class Fpu
         ulong mant = 0; int exp = 0;
         bool neg = v < 0 || double.IsNegative(v);
         double a = Math.Abs(v);
-        if (a != 0)
+        if (!double.IsFinite(v)) { exp = 0x7FFF; mant = 1UL << 63 | (ulong)BitConverter.DoubleToInt64Bits(v) << 12 >> 1 | (double.IsNaN(v) ? 1UL << 62 : 0); }
+        else if (a != 0)
         {
             exp = (int)Math.Floor(Math.Log2(a));
-            mant = (ulong)(a / Math.Pow(2, exp - 63));
+            mant = (ulong)Math.ScaleB(a, 63 - exp);
             if ((mant & 1UL << 63) == 0) { mant <<= 1; exp--; }
             exp += 16383;
         }
@@ -65,8 +76,8 @@ public static class Fpu
     static long ToInt(double v, int bits)
     {
         double r = Round(v);
-        long lo = -(1L << (bits - 1)), hi = (1L << (bits - 1)) - 1;
-        return double.IsNaN(r) || r < lo || r > hi ? lo : (long)r;
+        long lo = -(1L << (bits - 1));
+        return double.IsNaN(r) || r < lo || r >= -(double)lo ? lo : (long)r;
     }
 
     // ---------- arithmetic ----------
@@ -156,6 +167,24 @@ public static class Fpu
         throw Unknown(op, modrm);
     }
 
+    /// <summary>fprem's quotient bits: Q2 in C0, Q1 in C3, Q0 in C1.</summary>
+    static uint Quotient(double x, double y)
+    {
+        double r = Math.Abs(x % (8 * y)), a = Math.Abs(y);
+        uint q = 0;
+        for (int b = 2; b >= 0; b--)
+            if (r >= a * (1 << b)) { r -= a * (1 << b); q |= 1u << b; }
+        return (q & 4) << 6 | (q & 2) << 13 | (q & 1) << 9;
+    }
+
+    /// <summary>fsin, fcos, fsincos and fptan leave a finite |x| of 2^63 or more as it is and set C2; else C2 clears.</summary>
+    static bool InRange(double x)
+    {
+        bool far = Math.Abs(x) is >= 9223372036854775808.0 and < double.PositiveInfinity;
+        status = far ? status | 0x400 : status & ~0x400u;
+        return !far;
+    }
+
     /// <summary>The D9 register forms without an st(i) operand: constants and functions of st0.</summary>
     static bool D9(int modrm)
     {
@@ -175,15 +204,15 @@ public static class Fpu
             case 0xEE: Push(0); break;
             case 0xF0: ST(0) = Math.Pow(2, x) - 1; break;
             case 0xF1: Pop(); ST(0) = ST(0) * Math.Log2(x); break;
-            case 0xF2: ST(0) = Math.Tan(x); Push(1); break;
+            case 0xF2: if (InRange(x)) { ST(0) = Math.Tan(x); Push(double.IsFinite(x) ? 1 : double.NaN); } break;
             case 0xF3: Pop(); ST(0) = Math.Atan2(ST(0), x); break;
-            case 0xF8: ST(0) = x % ST(1); status &= ~0x400u; break;
+            case 0xF8: status = status & ~0x4700u | Quotient(x, ST(1)); ST(0) = x % ST(1); break;
             case 0xFA: ST(0) = Math.Sqrt(x); break;
-            case 0xFB: ST(0) = Math.Sin(x); Push(Math.Cos(x)); break;
+            case 0xFB: if (InRange(x)) { ST(0) = Math.Sin(x); Push(Math.Cos(x)); } break;
             case 0xFC: ST(0) = Round(x); break;
             case 0xFD: ST(0) = x * Math.Pow(2, Math.Truncate(ST(1))); break;
-            case 0xFE: ST(0) = Math.Sin(x); break;
-            case 0xFF: ST(0) = Math.Cos(x); break;
+            case 0xFE: if (InRange(x)) ST(0) = Math.Sin(x); break;
+            case 0xFF: if (InRange(x)) ST(0) = Math.Cos(x); break;
             default: return false;
         }
         return true;
