@@ -31,7 +31,6 @@ public static class Fpu
     {
         ulong mant = BitConverter.ToUInt64(Cpu.Mem, (int)l);
         int se = U16(l + 8), exp = se & 0x7FFF, s = 15372 - exp;
-        if (exp == 0 && mant == 0) return (se & 0x8000) != 0 ? -0.0 : 0.0;
         double v = exp == 0x7FFF
             ? BitConverter.Int64BitsToDouble(0x7FFL << 52 | (long)(mant << 1 >> 12) | (mant << 1 != 0 ? 1L << 51 : 0))
             : s < 12 ? Math.ScaleB(mant, exp - 16383 - 63) : BitConverter.Int64BitsToDouble((long)Subnormal(mant, s));
