@@ -23,5 +23,10 @@ public class DecoderTests
         Assert.Equal("rel", jmp.Ops[0].Kind);
         Assert.Equal(0xFFFE, jmp.Ops[0].Val);
         Assert.Equal(2, jmp.Next);
+
+        // o32 call -8 reads four displacement bytes: six bytes long, landing at 0xFFFE
+        var call = X86.Decode(new byte[] { 0x66, 0xE8, 0xF8, 0xFF, 0xFF, 0xFF }, 0);
+        Assert.Equal(6, call.Next);
+        Assert.Equal(0xFFFE, call.Ops[0].Val);
     }
 }

@@ -90,5 +90,13 @@ public class EngineTests
         Assert.Equal(new[] { (1, 0x08), (1, 0x5B), (1, 0x75), (2, 0x00) }, found);
         var table = r.funcs[(1, 0x08)]!.Tables.Single();
         Assert.Equal(new[] { 0x38, 0x3D, 0x42, 0x47 }, table.Value);
+
+        // Not exported, and reading a port where its fwait was, the far function is still called
+        var d = File.ReadAllBytes(wad); var ne = new NeExecutable(d); int e = BitConverter.ToInt32(d, 0x3C);
+        d[e + BitConverter.ToUInt16(d, e + 4)] = 0;
+        d[ne.Segs[2]!.FileOff + 15] = 0xEC;
+        r = new Recompiler(wad, d, [], []);
+        r.Run();
+        Assert.NotNull(r.funcs.GetValueOrDefault((2, 0x00)));
     }
 }

@@ -37,7 +37,8 @@ public sealed class Recompiler
         this.labelSeeds = [.. labelSeeds];
         Seed(Exe.Cs, Exe.Ip, called: true);
         foreach (var (ord, seg, off) in Exe.Entries)
-            Seed(seg, off, called: true);
+            if (IsCodeSeg(seg))
+                Seed(seg, off, called: true);
         foreach (var (seg, off) in seeds)
             Seed(seg, off, called: true);
 
@@ -98,7 +99,12 @@ public sealed class Recompiler
         if (called)
             this.called.Add((seg, off));
         if (funcs.ContainsKey((seg, off)))
+        {
+            // A hard seed for an entry still queued soft is queued again, hard.
+            if (!soft && funcs[(seg, off)] is null)
+                queue.Enqueue((seg, off, false));
             return;
+        }
         funcs[(seg, off)] = null;
         queue.Enqueue((seg, off, soft));
     }
@@ -108,6 +114,8 @@ public sealed class Recompiler
         while (queue.Count > 0)
         {
             var (seg, off, soft) = queue.Dequeue();
+            if (Get((seg, off)) is not null)
+                continue;
             var f = Analyze(seg, off, soft);
             if (f is null)
                 funcs.Remove((seg, off));

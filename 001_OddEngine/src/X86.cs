@@ -313,8 +313,8 @@ public static class X86
             case 0xE6: case 0xE7: Set("out", new[]{Imm(U8(),8), Reg(0,b==0xE6?8:osz)}); break;
             // The unsigned displacement still reaches backward targets through the 16-bit wrap in
             // Rel: 0xFFFB from p 0x0105 gives 0x0100.
-            case 0xE8: { int r=U16(); Set("call", new[]{Rel(r)}); break; }
-            case 0xE9: { int r=U16(); Set("jmp", new[]{Rel(r)}); break; }
+            case 0xE8: { long r=Uv(); Set("call", new[]{Rel(r)}); break; }
+            case 0xE9: { long r=Uv(); Set("jmp", new[]{Rel(r)}); break; }
             case 0xEA: { long s=Uv(); int f=U16(); Set("jmpf",new[]{Far(f,s)}); break; }
             case 0xEB: { int r=S8(); Set("jmp", new[]{Rel(r)}); break; }
             case 0xEC: case 0xED: Set("in", new[]{Reg(0,b==0xEC?8:osz), Reg(2,16)}); break;
