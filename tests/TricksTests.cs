@@ -56,6 +56,24 @@ public class TricksTests
         Assert.Equal(new[] { 0, 16, 16 }, groups);
         Assert.Contains(lnz.Rows("Linez"), r => r[0] == 24 && r[1] == 68);
         Assert.Contains(plan.Report, r => r.StartsWith("2 prop balls"));
+
+        // A donor prop on the donor's own body ball 67 has nothing to hang on, nor has the prop on
+        // it; the prop after them is numbered straight after Honker's body ball.
+        var z = Text(zott, "LNZ", "ZT").Replace("\r\n", "\n");
+        BreedFiles.Write(zott, "ZT", z.Replace("\n24, 0, -30,", "\n67, 0, -30,")
+            .Replace("[Linez]\n", "24, 0, 20, 0, 9, 244, 0, 0, 0, 1, 9, 8, 16, -1\n[Linez]\n24, 70, 1, -1, -1, -1, 100, 100\n"), null);
+        lnz = Lnz.Parse(Tricks.Make(honker, Text(honker, "LNZ", "HK"), zott, "Zott").Lnz);
+        Assert.Equal(new[] { (44, 0), (24, 16) }, lnz.Rows("Add Ball").Select(r => ((int)r[0], (int)r[12])));
+        Assert.Contains(lnz.Rows("Linez"), r => r[0] == 24 && r[1] == 68);
+
+        // a donor without added balls gives no props, and the target keeps its body ball
+        BreedFiles.Write(zott, "ZT", z[..z.IndexOf("[Add Ball]")] + z[z.IndexOf("[Linez]")..], null);
+        plan = Tricks.Make(honker, Text(honker, "LNZ", "HK"), zott, "Zott");
+        Assert.Contains(plan.Report, r => r.StartsWith("0 prop balls"));
+        Assert.Single(Lnz.Parse(plan.Lnz).Rows("Add Ball"));
+        // and a target without added balls gets the donor's props all the same
+        plan = Tricks.Make(zott, Text(zott, "LNZ", "ZT"), honker, "Honker");
+        Assert.Equal(2, Lnz.Parse(plan.Lnz).Rows("Add Ball").Count);
     }
 
     [Fact]
@@ -99,6 +117,11 @@ public class TricksTests
         Assert.Equal("packed", BreedTextures.Embed(honker, "STRIPES"));
         Assert.Equal("already there", BreedTextures.Embed(honker, "STRIPES"));
         Assert.Equal("not among the game's textures", BreedTextures.Embed(honker, "NOSUCH"));
+        // comments are neither textures nor ball names
+        var text = Text(honker, "LNZ", "HK").Replace("\r\n", "\n").Replace(" belly\n", " belly ; the middle\n");
+        text = text.Replace("[Texture List]\n", "[Texture List]\n// the skins\n").Replace("[Ballz Info]\n", "[Ballz Info]\n// the body\n");
+        BreedFiles.Write(honker, "HK", text, null);
+        Assert.Equal("belly", Lnz.Parse(text).Names("Ballz Info")[2]);
         Assert.Equal(new[] { @"\art\textures\cow2.bmp", @"\art\textures\hkskin.bmp (in the file)", @"\art\textures\stripes.bmp (in the file)" },
             BreedTextures.Listed(honker));
     }

@@ -98,7 +98,7 @@ public static class BallRenderer
         foreach (var ln in m.Lines)
         {
             var a = placed[ln.A]; var b = placed[ln.B];
-            if (a.B.Hidden || b.B.Hidden) continue;
+            if (!a.B.Visible || !b.B.Visible) continue;
             double dx = b.Sx - a.Sx, dy = b.Sy - a.Sy, len = Math.Sqrt(dx*dx + dy*dy);
             // Ends that meet on screen give no direction for the tube, and skipping them avoids
             // dividing by zero.

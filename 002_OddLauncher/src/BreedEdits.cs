@@ -133,7 +133,8 @@ public static class BreedEdits
             else if ((int)oms[r][0] > k) L.SetValue("Omissions", r, 0, oms[r][0] - 1);
         }
 
-        // 4. everything else that points at a ball by number.
+        // 4. everything else that points at a ball by number: rows naming it go, numbers past it
+        //    move down by one.
         foreach (var (section, nCols) in new (string, int)[]
         {
             ("Project Ball", 2), ("Move Up", 1), ("Move Foward", 1), ("Move Sideways", 1),
@@ -141,9 +142,12 @@ public static class BreedEdits
         })
         {
             var rows = L.Rows(section);
+            var dead = new List<int>();
             for (int r = 0; r < rows.Count; r++)
                 for (int c = 0; c < Math.Min(nCols, rows[r].Length); c++)
-                    if ((int)rows[r][c] > k) L.SetValue(section, r, c, rows[r][c] - 1);
+                    if ((int)rows[r][c] == k) dead.Add(r);
+                    else if ((int)rows[r][c] > k) L.SetValue(section, r, c, rows[r][c] - 1);
+            L.DeleteRows(section, dead);
         }
 
         // Deleted only after every renumbering, so the row indices used above stay valid.

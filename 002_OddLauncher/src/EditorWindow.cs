@@ -493,7 +493,8 @@ public sealed class EditorWindow : Window
             double dx = b.X - moveStart[0], dy = b.Y - moveStart[1], dz = b.Z - moveStart[2];
             // An added ball's row in "Add Ball" holds x, y and z in columns 1 to 3.
             var row = model.Lnz.Rows("Add Ball")[b.Row];
-            Edit("Moved " + BallName(b.Index) + ".", () =>
+            // A click that never became a drag moved nothing.
+            if (moved) Edit("Moved " + BallName(b.Index) + ".", () =>
                 BreedEdits.MoveAdded(model, b, (int)Math.Round(row[1] + dx / model.PetScale), (int)Math.Round(row[2] + dy / model.PetScale), (int)Math.Round(row[3] + dz / model.PetScale)));
             // Back to following the body.
             model.ViewCentre = null;
@@ -806,7 +807,7 @@ public sealed class EditorWindow : Window
         // The colour stays between -1 and 255, and each end stays between 1% and 400%.
         c = Math.Clamp(c, -1, 255); s = Math.Clamp(s, 1, 400); e = Math.Clamp(e, 1, 400);
         // Compares against the whole-number percentages, the same way ShowLine displays them.
-        if (c == l.Color && s == (int)l.StartPct && e == (int)l.EndPct) return;
+        if (c == l.Color && s == (int)Math.Round(l.StartPct, MidpointRounding.AwayFromZero) && e == (int)Math.Round(l.EndPct, MidpointRounding.AwayFromZero)) return;
         Edit("Changed the line.", () => BreedEdits.SetLine(model, l, c, s, e));
     }
 

@@ -28,7 +28,7 @@ namespace OddLauncher
         readonly Action markDirty;
         readonly Color[] palette;
         readonly Breed breed;
-        string eggFrom;
+        string eggFrom, ownEggKey;
         Egg customEgg;
         string originalInfo, originalNotes, originalHints;
         bool loading;
@@ -82,7 +82,7 @@ namespace OddLauncher
 
             s.Content = p;
             Root = s;
-            FillEggs(BreedText.EggKey(m.Path));
+            FillEggs(ownEggKey = BreedText.EggKey(m.Path));
         }
 
         void ChoosePicture()
@@ -103,7 +103,7 @@ namespace OddLauncher
             Egg basis = Egg.Read(Directory.GetFiles(eggFrom ?? breed.Folder, "*.odd").First());
             customEgg = Egg.FromPicture(file, basis, palette);
             markDirty();
-            FillEggs(null);
+            FillEggs(ownEggKey);
             eggNote.Text = "This breed will use an egg made from " + Path.GetFileName(file) + " once you save. Above: in the carton, held, opening when dropped, and wobbling.";
         }
 

@@ -198,7 +198,7 @@ public sealed class Lnz
         if (sec.Lines == null) return list;
         foreach (var line in sec.Lines)
         {
-            var t = line.Trim();
+            var t = DataPart(line).Trim();
             if (t.Length == 0 || t.StartsWith(";")) continue;
             var f = t.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
             list.Add((f[0], f.Length > 1 && f[1] == "1"));
@@ -221,7 +221,7 @@ public sealed class Lnz
         if (sec.Lines == null) return list.ToArray();
         foreach (var line in sec.Lines)
         {
-            var t = line.Trim();
+            var t = DataPart(line).Trim();
             if (t.Length == 0 || t.StartsWith(";")) continue;
             // Commas also separate fields here.
             var f = t.Split([',', ' ', '\t'], StringSplitOptions.RemoveEmptyEntries);

@@ -269,13 +269,23 @@ public static class Tricks
         // and 3 turns ball 70 into 69.
         var tmap = keep.Select((old, k) => (old, k)).ToDictionary(x => FirstAdded + x.old, x => FirstAdded + x.k);
         var take = Enumerable.Range(0, dv.Count).Where(j => dv[j].Count > 12 && !(dv[j][12] < 15)).ToList();
+        // A prop whose base is a donor added ball that isn't taken is left out, and so, in turn, is
+        // every prop hanging from it, before any prop gets its new number.
+        changed = true;
+        while (changed)
+        {
+            changed = false;
+            var taken = new HashSet<int>(take);
+            foreach (int j in take.ToList())
+                if (dv[j][0] >= FirstAdded && !taken.Contains(dv[j][0] - FirstAdded)) { take.Remove(j); changed = true; }
+        }
         // Donor props are numbered after the kept target balls. For example, with 5 kept balls and
         // donor rows 2 and 4 taken, ball 69 becomes 72 and ball 71 becomes 73.
         var dmap = take.Select((old, k) => (old, k)).ToDictionary(x => FirstAdded + x.old, x => FirstAdded + keep.Count + x.k);
         var omitted = RowsOf(Find(ts, "Omissions")).Where(v => v.Count > 0).Select(v => v[0]).ToHashSet();
         List<string[]> Tex(List<Section> s) =>
             Find(s, "Texture List")?.Lines.Skip(1)
-                .Where(l => l.Trim().Length > 0 && !l.Trim().StartsWith(";"))
+                .Where(l => l.Trim().Length > 0 && !l.Trim().StartsWith(";") && !l.Trim().StartsWith("//"))
                 .Select(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
                 .Where(t => t.Length >= 2).ToList() ?? new List<string[]>();
         var ttex = Tex(ts);
@@ -387,7 +397,7 @@ public static class Tricks
                         }
                     }
                     Copy(sec.Lines.Skip(1), i => keepSet.Contains(i), true);
-                    Copy(dadd!.Lines.Skip(1), j => takeSet.Contains(j), false);
+                    if (dadd != null) Copy(dadd.Lines.Skip(1), j => takeSet.Contains(j), false);
                     outp.Add("");
                     break;
                 }
@@ -408,6 +418,11 @@ public static class Tricks
                     break;
             }
         }
+        // A section the target lacks is added at the end, so the props, their lines and their
+        // textures still come along.
+        if (tadd == null && rows.Count > 0) outp.AddRange(rows.Select(Row).Prepend("[Add Ball]"));
+        if (Find(ts, "Linez") == null && linez.Count > 0) outp.AddRange(linez.Select(Row).Prepend("[Linez]"));
+        if (Find(ts, "Texture List") == null && newtex.Count > 0) outp.AddRange(newtex.Select(t => t[0] + "        " + t[1]).Prepend("[Texture List]"));
         report.Add($"{take.Count} prop balls" + (moved > 0 ? $" ({moved} moved to the nearest body part this breed has)" : ""));
         return string.Join("\n", outp);
     }

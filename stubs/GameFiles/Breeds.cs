@@ -62,7 +62,7 @@ public static class Breeds
     {
         var t = new StringBuilder($"; {s.Name} breed file\n[Default Scales]\n256 ; pet scale\n240 ; ball scale\n[Ballz Info]\n");
         for (int i = 0; i < Art.Balls; i++)
-            t.Append($"{s.Colour + i % 6}, 244, 0, {i % 3}, {(i == 24 ? 1 : -1)}, 0, 0, {(i == 0 ? 1 : -1)} ; {Art.BallNames[i]}\n");
+            t.Append($"{s.Colour + i % 6}, 244, 0, {i % 3}, {(i == 24 ? 1 : -1)}, 0, 0, {(i == 0 ? 1 : -1)} {Art.BallNames[i]}\n");
         t.Append("[Eyes]\n40, 41\n42, 43\n[Omissions]\n53\n[Head Balls]\n");
         for (int i = 25; i <= 37; i++) t.Append(i + "\n");
         t.Append("[Key Balls]\n24\n[Head Enlargement]\n110\n[Project Ball]\n24, 37, 110\n");
@@ -85,7 +85,7 @@ public static class Breeds
     static string YoungLnz(Spec s)
     {
         var t = new StringBuilder($"; young {s.Name}\n[Default Scales]\n128\n200\n[Ballz Info]\n");
-        for (int i = 0; i < Art.Balls; i++) t.Append($"{s.Colour + 3}, 244, 0, 0, -1, 0, 0, -1, 5 ; {Art.BallNames[i]}\n");
+        for (int i = 0; i < Art.Balls; i++) t.Append($"{s.Colour + 3}, 244, 0, 0, -1, 0, 0, -1, 5 {Art.BallNames[i]}\n");
         return t.ToString();
     }
 
