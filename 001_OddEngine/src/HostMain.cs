@@ -119,7 +119,7 @@ public static class HostMain
             Say("Compiling (this takes a minute or two)...");
             var opts = new CSharpParseOptions(LanguageVersion.Preview);
             var sources = runtime.Select(x => ("runtime/" + Path.GetFileName(x.Name), x.Code))
-                .Concat(src.Select(f => ("game/" + f.Item1, f.Item2))).ToList();
+                .Concat(src.Select(f => ("game/" + f.Name, f.Text))).ToList();
             var trees = new SyntaxTree[sources.Count];
             // Each tree goes into its own slot, so tree order matches source order despite
             // parallel parsing.

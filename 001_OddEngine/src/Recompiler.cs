@@ -47,7 +47,7 @@ public sealed class Recompiler
         SeedStartupTables();
         // Far targets that land in code segments are seeded soft.
         foreach (
-            var (mseg, off) in Exe.FarTargets.OrderBy(t => t.Item1).ThenBy(t => t.Item2)
+            var (mseg, off) in Exe.FarTargets.OrderBy(t => t.Seg).ThenBy(t => t.Off)
         )
             if (!Exe.Segs[mseg].IsData)
                 Seed(mseg, off, soft: true);
@@ -160,8 +160,8 @@ public sealed class Recompiler
                     }
                 if (hi < 0)
                     continue;
-                int imm = ((cb[hi] | (cb[hi + 1] << 8)) >> 3) - 32;
-                if (imm < 1 || imm >= nsegs || Exe.Segs[imm].IsData)
+                int tseg = ((cb[hi] | (cb[hi + 1] << 8)) >> 3) - NeExecutable.BaseIdx;
+                if (tseg < 1 || tseg >= nsegs || Exe.Segs[tseg].IsData)
                     continue;
                 foreach (int j in new[] { i - 2, i - 1, i + 1, i + 2 })
                 {
@@ -179,9 +179,9 @@ public sealed class Recompiler
                     if (!clean)
                         continue;
                     int o = (int)p.Ops[^1].Val;
-                    if (0 < o && o < code[imm].Length && !funcs.ContainsKey((imm, o)))
+                    if (0 < o && o < code[tseg].Length && !funcs.ContainsKey((tseg, o)))
                     {
-                        Seed(imm, o, soft: true);
+                        Seed(tseg, o, soft: true);
                         n++;
                     }
                 }
@@ -220,7 +220,7 @@ public sealed class Recompiler
         for (int it = 0; it < 4; it++)
         {
             var cov = Covered();
-            int new_ = 0;
+            int seeded = 0;
             foreach (var s in Exe.Segs.Skip(1))
             {
                 if (s.IsData)
@@ -240,13 +240,13 @@ public sealed class Recompiler
                     )
                     {
                         Seed(s.Idx, start, soft: true);
-                        new_++;
+                        seeded++;
                     }
                     k += 3;
                 }
             }
             Drain();
-            if (new_ == 0)
+            if (seeded == 0)
                 break;
         }
 
@@ -409,15 +409,15 @@ public sealed class Recompiler
                 else if (op == "callf")
                 {
                     var f = I.Ops[0];
-                    if (f.FarSeg != 0x87)
-                        targets.Add(((f.FarSeg >> 3) - 32, f.Off));
+                    if (f.FarSeg != NeExecutable.ImportSelector)
+                        targets.Add(((f.FarSeg >> 3) - NeExecutable.BaseIdx, f.Off));
                 }
                 else if (op == "jmpf")
                 {
                     var f = I.Ops[0];
-                    if (f.FarSeg == 0x87)
+                    if (f.FarSeg == NeExecutable.ImportSelector)
                         break;
-                    targets.Add(((f.FarSeg >> 3) - 32, f.Off));
+                    targets.Add(((f.FarSeg >> 3) - NeExecutable.BaseIdx, f.Off));
                     break;
                 }
                 else if (TERMINAL.Contains(op))
@@ -483,13 +483,13 @@ public sealed class Recompiler
                 l.Add(k.off);
             }
         var far = new Dictionary<int, List<int>>();
-        var pseo = new Dictionary<int, List<int>>();
+        var labelsBySeg = new Dictionary<int, List<int>>();
         foreach (var (mseg, off) in Exe.FarTargets)
             if (IsCodeSeg(mseg))
                 L(far, mseg).Add(off);
         foreach (var (mseg, off) in labelSeeds)
             if (IsCodeSeg(mseg))
-                L(pseo, mseg).Add(off);
+                L(labelsBySeg, mseg).Add(off);
         foreach (var (seg, ents) in bnd)
         {
             ents.Sort();
@@ -499,14 +499,14 @@ public sealed class Recompiler
                 int entry = ents[i];
                 int limit = i + 1 < ents.Count ? ents[i + 1] : cb.Length;
                 var f = funcs[(seg, entry)]!;
-                var cand = new HashSet<int>(L(pseo, seg).Where(x => entry < x && x < limit));
+                var cand = new HashSet<int>(L(labelsBySeg, seg).Where(x => entry < x && x < limit));
                 foreach (var off in cand.Where(x => !f.Insns.ContainsKey(x)).OrderBy(x => x))
                     Extend(f, off, limit, true);
                 foreach (var off in L(far, seg).Where(cc => entry < cc && cc < limit)
                              .Distinct().OrderBy(x => x))
                     if (f.Insns.ContainsKey(off) || Extend(f, off, limit, false))
                         cand.Add(off);
-                for (int _pass = 0; _pass < 6; _pass++)
+                for (int pass = 0; pass < 6; pass++)
                 {
                     var addl = new HashSet<int>();
                     foreach (int a in f.Insns.Keys.OrderBy(x => x).ToList())
@@ -606,8 +606,8 @@ public sealed class Recompiler
                 else if (op is "callf" or "jmpf")
                 {
                     var ff = I.Ops[0];
-                    if (ff.FarSeg != 0x87)
-                        targets.Add(((ff.FarSeg >> 3) - 32, ff.Off));
+                    if (ff.FarSeg != NeExecutable.ImportSelector)
+                        targets.Add(((ff.FarSeg >> 3) - NeExecutable.BaseIdx, ff.Off));
                     if (op is "jmpf")
                         break;
                 }
@@ -870,7 +870,7 @@ public sealed class Recompiler
                             ? $"push16({selName}); push16({next}); "
                             : "";
                     string after = I.Op == "jmpf" ? " return;" : "";
-                    if (t.FarSeg == 0x87)
+                    if (t.FarSeg == NeExecutable.ImportSelector)
                     {
                         return I.Op == "callf"
                             ? $"{head}ra = 0x{((long)cs << 16) | I.Next:X}u; CallImp({t.Off}); {nl} // {ImpName(t.Off)}"
@@ -878,7 +878,7 @@ public sealed class Recompiler
                     }
                     if (I.Op == "callf")
                         after = " " + nl;
-                    int ts = (t.FarSeg >> 3) - 32;
+                    int ts = (t.FarSeg >> 3) - NeExecutable.BaseIdx;
                     if (Get((ts, t.Off)) is null)
                         return $"{head}CallFar(0x{t.FarSeg:X}u, 0x{t.Off:X}u);{after}";
                     return $"{head}{Fname(ts, t.Off)}();{after}";
@@ -1041,16 +1041,15 @@ public sealed class Recompiler
             "public static unsafe partial class Prog",
             "{",
         };
-        var p = Exe;
         t.Add("    public const string ModuleFile = \"" + Path.GetFileName(path).ToUpperInvariant() + "\";");
         t.Add(
-            $"    public const uint EntrySel = 0x{NeExecutable.SelectorOf(p.Cs):X}u, EntryIp = 0x{p.Ip:X}u, DataSel = 0x{NeExecutable.SelectorOf(p.AutoData):X}u, StackSel = 0x{NeExecutable.SelectorOf(p.Ss):X}u;"
+            $"    public const uint EntrySel = 0x{NeExecutable.SelectorOf(Exe.Cs):X}u, EntryIp = 0x{Exe.Ip:X}u, DataSel = 0x{NeExecutable.SelectorOf(Exe.AutoData):X}u, StackSel = 0x{NeExecutable.SelectorOf(Exe.Ss):X}u;"
         );
         t.Add(
-            $"    public const uint InitSp = 0x{p.Sp:X}u, HeapSize = 0x{p.Heap:X}u, StackSize = 0x{p.Stack:X}u;"
+            $"    public const uint InitSp = 0x{Exe.Sp:X}u, HeapSize = 0x{Exe.Heap:X}u, StackSize = 0x{Exe.Stack:X}u;"
         );
         t.Add("    public static readonly (uint sel, int size, bool data)[] Segments = {");
-        foreach (var s in p.Segs.Skip(1))
+        foreach (var s in Exe.Segs.Skip(1))
             t.Add($"        (0x{NeExecutable.SelectorOf(s.Idx):X}u, 0x{s.Size:X}, {(s.IsData ? "true" : "false")}),");
         t.Add("    };");
         t.Add("    public static void Register()");
@@ -1062,12 +1061,12 @@ public sealed class Recompiler
                 );
         t.Add(
             "        ImportNames = new[] { "
-                + string.Join(", ", p.Imports.Select(i => $"\"{i.Item1}_{i.Item2}\""))
+                + string.Join(", ", Exe.Imports.Select(i => $"\"{i.Mod}_{i.Name}\""))
                 + " };"
         );
         t.Add("        Imports = new System.Action[] {");
         var missing = new List<string>();
-        foreach (var (module, name) in p.Imports)
+        foreach (var (module, name) in Exe.Imports)
         {
             string key = module + "_" + name;
             if (implemented.Contains(key))
@@ -1093,7 +1092,7 @@ public sealed class Recompiler
 
         // Bake segment images so each title's binary carries its own
         var segs = new MemoryStream();
-        foreach (var s in p.Segs.Skip(1))
+        foreach (var s in Exe.Segs.Skip(1))
         {
             segs.Write(BitConverter.GetBytes((uint)NeExecutable.SelectorOf(s.Idx)));
             segs.Write(BitConverter.GetBytes(s.Data.Length));

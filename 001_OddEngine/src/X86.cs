@@ -99,7 +99,7 @@ public static class X86
         // little-endian order.
         long U32() => (long)U16() | (long)U16() << 16;
         int S8() { int v = U8(); return (v & 0x80) != 0 ? v - 256 : v; }
-        long Uv() => osz == 16 ? (long)U16() : U32();
+        long Uv() => osz == 16 ? U16() : U32();
 
         int? modrm = null;
         // The ModRM byte is read once and cached, so Rm, RegF and Sub all see the same byte in any
