@@ -172,10 +172,10 @@ public partial class MainWindow : Window
                     // this test.
                     System.IO.File.Copy(ePath, tmp, true);
                     // Padding comments grow the resource past its old size, forcing a re-pack.
-                    var judged = eb.Lnz.Text + "\r\n; padding to force the resource to grow\r\n"
+                    var padded = eb.Lnz.Text + "\r\n; padding to force the resource to grow\r\n"
                         + new string(';', 40000);
                     // The LNZ text is written as Latin-1, one byte per character.
-                    NeWriter.Replace(tmp, "LNZ", eb.Code, System.Text.Encoding.Latin1.GetBytes(judged));
+                    NeWriter.Replace(tmp, "LNZ", eb.Code, System.Text.Encoding.Latin1.GetBytes(padded));
                     var reloaded = BreedModel.Load(tmp, esk);
                     var row = reloaded.Lnz.Rows("Ballz Info")[iBelly];
                     log.Add($"reloaded from saved file: colour {row[0]} size diff {row[5]}, text length {reloaded.Lnz.Text.Length}, tag still reads '{NeFile.BreedName(tmp)}'");
@@ -286,11 +286,11 @@ public partial class MainWindow : Window
                     var rs = NeFile.Resources(raw);
                     // The code is the name of the first TAG resource, and the LNZ is looked up
                     // under that same name.
-                    var otag = rs.Keys.First(k => k.Item1 == "TAG").Item2;
+                    var otag = rs.Keys.First(k => k.Type == "TAG").Id;
                     var (ooff, oln) = rs[("LNZ", otag)];
                     // Trailing NUL padding is stripped from the LNZ text before it is parsed.
-                    var opr = System.Text.Encoding.Latin1.GetString(raw, ooff, oln).TrimEnd('\0');
-                    var pl = Tricks.Make(tp[0], opr, tp[1], "donor");
+                    var olnz = System.Text.Encoding.Latin1.GetString(raw, ooff, oln).TrimEnd('\0');
+                    var pl = Tricks.Make(tp[0], olnz, tp[1], "donor");
                     tlog.Add("plan: " + string.Join(", ", pl.Report));
                     // The plan's LNZ is written before the trick resources.
                     BreedFiles.Write(tp[0], otag, pl.Lnz, null);
@@ -386,9 +386,9 @@ public partial class MainWindow : Window
             //   ODDLAUNCHER_EGGTEST   grabpng;outdir: on a scratch copy of HONKER, pick a game
             //                         texture for the belly, set the egg picture, save, then
             //                         read the egg and the breed back.
-            if (Environment.GetEnvironmentVariable("ODDLAUNCHER_EGGTEST") is { } et4)
+            if (Environment.GetEnvironmentVariable("ODDLAUNCHER_EGGTEST") is { } eg)
             {
-                var etp = et4.Split(';');
+                var etp = eg.Split(';');
                 var etlog = new System.Collections.Generic.List<string>();
                 var tmpDir = System.IO.Path.Combine(BreedStore.Eggz, "ZZEGG");
                 try
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
                     // A negative texture index means no texture, so it is not used to index the
                     // list.
                     etlog.Add($"belly texture now {win.Model.Balls[2].Texture} = "
-                        + (win.Model.Balls[2].Texture >= 0 ? texs[win.Model.Balls[2].Texture].Item1 : "none")
+                        + (win.Model.Balls[2].Texture >= 0 ? texs[win.Model.Balls[2].Texture].Path : "none")
                         + $"; dropdown entries {win.TextureEntries}");
 
                     win.TestEggPicture(etp[0]);
@@ -436,12 +436,12 @@ public partial class MainWindow : Window
                     etlog.Add($"saved egg: {built.Frames().Count} frames");
                     foreach (int fr in new[] { 0, 1, 2, 4, 6, 20, 25 })
                     {
-                        // fx writes nothing for a frame that produced no picture.
-                        fx(built.Picture(fr, palette, 4), $"egg-frame{fr}.png", etp[1]);
+                        // SavePng writes nothing for a frame that produced no picture.
+                        SavePng(built.Picture(fr, palette, 4), $"egg-frame{fr}.png", etp[1]);
                     }
                     var reBreed = BreedModel.Load(builtPath, Skeleton.Load(BreedStore.GameDir));
                     etlog.Add($"breed reloads: {reBreed.BreedName}, belly texture "
-                        + $"{reBreed.Balls[2].Texture} = {reBreed.Lnz.TextureList()[reBreed.Balls[2].Texture].Item1}");
+                        + $"{reBreed.Balls[2].Texture} = {reBreed.Lnz.TextureList()[reBreed.Balls[2].Texture].Path}");
                 }
                 catch (Exception ex)
                 {
@@ -505,8 +505,8 @@ public partial class MainWindow : Window
                     var zottRes = NeFile.Resources(System.IO.File.ReadAllBytes(zottFile));
                     ilog.Add("egg now matches Zott's: "
                         + (BreedText.EggKey(sPath) == BreedText.EggKey(zottFile))
-                        + $" (FLM {sRes[("FLM", "HK")].Item2} vs {string.Join(",",
-                            zottRes.Where(k => k.Key.Item1 == "FLM").Select(k => k.Key.Item2 + " " + k.Value.Item2))})");
+                        + $" (FLM {sRes[("FLM", "HK")].Len} vs {string.Join(",",
+                            zottRes.Where(k => k.Key.Type == "FLM").Select(k => k.Key.Id + " " + k.Value.Len))})");
 
                     // And the egg picture as it now reads.
                     var egg = BreedText.EggPicture(sPath, Skeleton.Load(BreedStore.GameDir).Palette, 3);
@@ -699,8 +699,6 @@ public partial class MainWindow : Window
                     win.RemoveOrRestore();
                     flog.Add($"nose had {bandsBefore} band(s); after removing: "
                         + $"{win.Model.Lines.Count(l => l.A == 37 || l.B == 37)}; status: " + win.Status);
-                    var dirtyProp = typeof(EditorWindow).GetProperty("Dirty")!.DeclaringType!
-                        .GetProperty("Dirty")!;
                     win.Save();
                     win.Close();
                 }
@@ -1092,7 +1090,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Saves a bitmap as a PNG in dir. A null bitmap is skipped.
     /// </summary>
-    static void fx(System.Windows.Media.Imaging.BitmapSource? bs, string name, string dir)
+    static void SavePng(System.Windows.Media.Imaging.BitmapSource? bs, string name, string dir)
     {
         if (bs == null) return;
         using var f = System.IO.File.Create(System.IO.Path.Combine(dir, name));
