@@ -49,7 +49,7 @@ public static class BallRenderer
         Color[] pal = m.Skel.Palette;
         // A colour index outside 0 to 255 draws magenta rather than throwing.
         Color Rgb(int i) => (i < 0 || i >= 256) ? Colors.Magenta : pal[i];
-        var brushes_cache = new Dictionary<(int, int), Brush>();
+        var brushCache = new Dictionary<(int, int), Brush>();
         Brush brushes(Ball b, int colorOverride = -1)
         {
             // the colour is part of the cache key, so an overridden colour
@@ -58,7 +58,7 @@ public static class BallRenderer
             // An overridden colour always gives a plain brush, never the ball's texture.
             var tx = (colorOverride < 0 && b.Texture >= 0 && b.Texture < m.Textures.Count) ? m.Textures[b.Texture] : null;
             var key = (tx == null ? -1 : b.Texture, eff);
-            if (brushes_cache.TryGetValue(key, out var br)) return br;
+            if (brushCache.TryGetValue(key, out var br)) return br;
             Brush fb;
             if (tx == null) fb = new SolidColorBrush(Rgb(eff));
             else
@@ -73,7 +73,7 @@ public static class BallRenderer
             }
             // Brushes are frozen because one cached brush is shared by many draw actions.
             fb.Freeze();
-            brushes_cache[key] = fb;
+            brushCache[key] = fb;
             return fb;
         }
         var placed = Place(m, yaw, tilt, zoom, centre);

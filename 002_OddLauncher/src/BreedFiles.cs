@@ -134,7 +134,7 @@ public static class BreedFiles
     {
         // When there are several "Little one" sections the last one wins. With none, the section
         // is null and so is the result.
-        var section = adult.Sections.LastOrDefault(s => s.Item1.Equals("Little one", StringComparison.OrdinalIgnoreCase)).Item2;
+        var section = adult.Sections.LastOrDefault(s => s.Name.Equals("Little one", StringComparison.OrdinalIgnoreCase)).Lines;
         // Blank lines and lines starting with ';' are skipped.
         var path = section?.Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0 && !l.StartsWith(";"));
         return path == null ? null : Path.GetFileNameWithoutExtension(path).ToUpperInvariant();

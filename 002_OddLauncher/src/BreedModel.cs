@@ -75,7 +75,7 @@ public sealed class BreedModel
         var m = new BreedModel
         {
             Path = oddPath, Skel = skel, BreedName = NeFile.BreedName(oddPath), FileData = data, Resources = resources,
-            Code = resources.Keys.Where(k => k.Item1 == "TAG").Select(k => k.Item2).FirstOrDefault()
+            Code = resources.Keys.Where(k => k.Type == "TAG").Select(k => k.Id).FirstOrDefault()
         };
         // The LNZ resource must carry the same id as the first TAG resource.
         if (m.Code == null || !resources.TryGetValue(("LNZ", m.Code), out var rng))
@@ -192,15 +192,15 @@ public sealed class BreedModel
                 var project = (int)row[1];
                 if (map < Balls.Count && project < Balls.Count)
                 {
-                    var map_orig = Balls[map];
-                    var project_orig = Balls[project];
+                    var mapBall = Balls[map];
+                    var projectBall = Balls[project];
                     // Example: 150 puts the ball 1.5 times as far from the first ball, and 100
                     // leaves it in place. This runs after head enlargement and sees earlier rows'
                     // moves.
                     double factor = row[2] / 100.0;
-                    project_orig.X = map_orig.X + (project_orig.X - map_orig.X) * factor;
-                    project_orig.Y = map_orig.Y + (project_orig.Y - map_orig.Y) * factor;
-                    project_orig.Z = map_orig.Z + (project_orig.Z - map_orig.Z) * factor;
+                    projectBall.X = mapBall.X + (projectBall.X - mapBall.X) * factor;
+                    projectBall.Y = mapBall.Y + (projectBall.Y - mapBall.Y) * factor;
+                    projectBall.Z = mapBall.Z + (projectBall.Z - mapBall.Z) * factor;
                 }
             }
         }
@@ -352,10 +352,10 @@ public sealed class BreedModel
             try
             {
                 // Upper-cased to match the upper-cased resource ids.
-                var ctrl = System.IO.Path.GetFileNameWithoutExtension(f[0]).ToUpperInvariant();
+                var bmpName = System.IO.Path.GetFileNameWithoutExtension(f[0]).ToUpperInvariant();
                 byte[] bytes = null;
                 int off = 0;
-                if (Resources != null && Resources.TryGetValue(("BMP", ctrl), out var res))
+                if (Resources != null && Resources.TryGetValue(("BMP", bmpName), out var res))
                 {
                     bytes = FileData;
                     off = res.Off;

@@ -65,7 +65,7 @@ public static class BreedText
     {
         byte[] d = File.ReadAllBytes(odd);
         var res = NeFile.Resources(d);
-        string? code = res.Keys.Where(k => k.Item1 == "TAG").Select(k => k.Item2).FirstOrDefault();
+        string? code = res.Keys.Where(k => k.Type == "TAG").Select(k => k.Id).FirstOrDefault();
         if (code == null || !res.TryGetValue(("FLM", code), out var f)) return null;
         int len = Math.Min(f.Len, d.Length - f.Off);
         while (len > 0 && d[f.Off + len - 1] == 0) len--;
@@ -79,7 +79,7 @@ public static class BreedText
         var res = NeFile.Resources(d);
         // Unlike Egg.Read, this throws when the source has no TAG, FLH or FLM. The data is written
         // under the target's code, not the source's.
-        string code = res.Keys.Where(k => k.Item1 == "TAG").Select(k => k.Item2).First();
+        string code = res.Keys.Where(k => k.Type == "TAG").Select(k => k.Id).First();
         var (o1, s1) = res[("FLH", code)]; var (o2, s2) = res[("FLM", code)];
         NeWriter.Replace(toOdd, "FLH", toCode, d.AsSpan(o1, s1).ToArray());
         NeWriter.Replace(toOdd, "FLM", toCode, d.AsSpan(o2, s2).ToArray());

@@ -626,8 +626,7 @@ public sealed class EditorWindow : Window
         scroll.Children.Add(tricksNote);
         scroll.Children.Add(TrickText("Tip: after taking another breed's tricks, its props are listed under \"Show prop\" in the Balls tab. They are pinned to the same body parts as on the original breed; if one does not sit right on this body, select its balls and move or resize them there."));
         ShowTricksOf(null);
-        var sv = new ScrollViewer { Content = scroll, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return sv;
+        return new ScrollViewer { Content = scroll, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private static TextBlock TrickText(string s, Brush? b = null) => new() { Text = s, Foreground = b ?? Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
@@ -641,7 +640,7 @@ public sealed class EditorWindow : Window
             var resources = NeFile.Resources(data);
             // First throws when there is no TAG resource. The catch below then gives an empty
             // list.
-            string defName = resources.Keys.First((k) => k.Item1 == "TAG").Item2;
+            string defName = resources.Keys.First((k) => k.Type == "TAG").Id;
             string def = BreedText.Read(data, resources, "DEF", defName) ?? "";
             // Lines starting with these ignore case and are left out, so "Poison color: 12" is
             // dropped while "Zaps:" is shown as "Zaps".

@@ -24,7 +24,7 @@ public sealed class Egg
     {
         byte[] d = File.ReadAllBytes(odd);
         var res = NeFile.Resources(d);
-        string? code = res.Keys.Where(k => k.Item1 == "TAG").Select(k => k.Item2).FirstOrDefault();
+        string? code = res.Keys.Where(k => k.Type == "TAG").Select(k => k.Id).FirstOrDefault();
         if (code == null || !res.TryGetValue(("FLH", code), out var flh) || !res.TryGetValue(("FLM", code), out var flm))
             return null;
         return new Egg
@@ -127,7 +127,7 @@ public sealed class Egg
             }
         if (n == 0) throw new InvalidDataException("the picture is completely see-through");
         // This average stands in wherever a sampled spot inside the extent is see-through.
-        var baseRef = ((int)(sr / n), (int)(sg / n), (int)(sb / n));
+        var baseRef = (R: (int)(sr / n), G: (int)(sg / n), B: (int)(sb / n));
 
         // Clones, so the base animation is never changed.
         var result = new Egg { Flh = (byte[])baseEgg.Flh.Clone(), Flm = (byte[])baseEgg.Flm.Clone() };
@@ -160,32 +160,32 @@ public sealed class Egg
                 {
                     byte ix0 = baseEgg.Flm[f.Offset + y0 * f.Stride + x0];
                     if (ix0 == Clear) continue;
-                    double luminat0 = Lum(palette[ix0]);
+                    double lum0 = Lum(palette[ix0]);
                     // Pixels darker than 40 keep their colour, which keeps outlines and shading.
-                    if (luminat0 < 40) continue;
-                    reference += luminat0; count++;
+                    if (lum0 < 40) continue;
+                    reference += lum0; count++;
                 }
             // A frame with no bright pixel is left as it is, which also avoids dividing by zero.
             if (count == 0) continue;
-            double referenceCap = reference / count;
+            double average = reference / count;
             for (int y = 0; y < f.H; y++)
                 for (int x = 0; x < f.W; x++)
                 {
                     int o = f.Offset + y * f.Stride + x;
                     byte ix = baseEgg.Flm[o];
                     if (ix == Clear) continue;
-                    double luminat = Lum(palette[ix]);
-                    if (luminat < 40) continue;
+                    double lum = Lum(palette[ix]);
+                    if (lum < 40) continue;
                     // where this pixel sits within the frame on the picture, sampled nearest
                     int px = minX + (int)((x + 0.5) / f.W * (maxX - minX + 1));
                     int py = minY + (int)((y + 0.5) / f.H * (maxY - minY + 1));
                     px = Math.Clamp(px, 0, sw - 1); py = Math.Clamp(py, 0, sh - 1);
                     int p = (py * sw + px) * 4;
                     bool opaque = src[p + 3] >= 128;
-                    int pr = opaque ? src[p + 2] : baseRef.Item1, pg = opaque ? src[p + 1] : baseRef.Item2,
-                        pb = opaque ? src[p] : baseRef.Item3;
+                    int pr = opaque ? src[p + 2] : baseRef.R, pg = opaque ? src[p + 1] : baseRef.G,
+                        pb = opaque ? src[p] : baseRef.B;
                     // shade by the pixel's brightness against the frame's average, kept within 55%..115%
-                    double gain = Math.Clamp(0.45 + 0.55 * luminat / referenceCap, 0.55, 1.15);
+                    double gain = Math.Clamp(0.45 + 0.55 * lum / average, 0.55, 1.15);
                     result.Flm[o] = Nearest(Math.Min(255, (int)(pr * gain)), Math.Min(255, (int)(pg * gain)), Math.Min(255, (int)(pb * gain)));
                 }
         }

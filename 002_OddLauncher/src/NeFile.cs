@@ -100,7 +100,7 @@ public static class NeFile
         {
             var d = File.ReadAllBytes(oddPath);
             foreach (var kv in Resources(d))
-                if (kv.Key.Item1 == "TAG")
+                if (kv.Key.Type == "TAG")
                 {
                     // At most 64 bytes are read, and the name ends at the first CR, LF or NUL.
                     var s = Encoding.Latin1.GetString(d, kv.Value.Off, Math.Min(64, kv.Value.Len));

@@ -19,7 +19,7 @@ public static class NeWriter
         int rt = ne + BitConverter.ToUInt16(c, ne + 36);                    // where the resource table is
         // Offsets and lengths in the table are counted in units of 1 << sh bytes.
         int sh = BitConverter.ToUInt16(c, rt);                              // its shift count
-        int tOff = -1, tLen = -1;
+        int typeNum = -1, idNum = -1;
         int p = rt + 2;
         while (true)
         {
@@ -39,15 +39,13 @@ public static class NeWriter
                     string[] parts = Encoding.Latin1.GetString(c, n + 6, len - 6).Split('\0');
                     // There is no break, so if two records match, the last one wins.
                     if (parts[0].Equals(type, StringComparison.OrdinalIgnoreCase) && parts.Length > 1 && parts[1].Equals(name, StringComparison.OrdinalIgnoreCase))
-                    { tOff = BitConverter.ToUInt16(c, n + 2) & 0x7FFF; tLen = BitConverter.ToUInt16(c, n + 4) & 0x7FFF; }
+                    { typeNum = BitConverter.ToUInt16(c, n + 2) & 0x7FFF; idNum = BitConverter.ToUInt16(c, n + 4) & 0x7FFF; }
                     n += len;
                 }
             }
         }
-        if (tOff < 0) throw new InvalidDataException($"resource {type}/{name} is not in {Path.GetFileName(path)}");
-        // tOff and tLen hold the type number and id that the name table gives, and they are passed
-        // as those.
-        ReplaceById(path, tOff, tLen, data);
+        if (typeNum < 0) throw new InvalidDataException($"resource {type}/{name} is not in {Path.GetFileName(path)}");
+        ReplaceById(path, typeNum, idNum, data);
     }
 
     /// <summary>Replace a resource the file names by type and number rather than by name.</summary>
@@ -187,25 +185,25 @@ public static class NeWriter
         c = o;
 
         // the name table gets a line for the new resource after its last one - in place if it still fits, else moved to the end
-        int q2 = ntOff; for (; q2 + 6 <= c.Length && rd(q2) != 0; q2 += rd(q2)) { }
+        int ntEnd = ntOff; for (; ntEnd + 6 <= c.Length && rd(ntEnd) != 0; ntEnd += rd(ntEnd)) { }
         byte[] entryName = Encoding.Latin1.GetBytes(type.ToUpperInvariant() + "\0" + name.ToUpperInvariant() + "\0");
         // The record length is rounded up to even. For example, "ICON\0X\0" is 7 bytes, which with
         // the 6-byte head makes 13, rounded to 14.
         int len = 6 + entryName.Length; len += len & 1;
         // The extra 2 bytes leave room for the zero word that ends the table.
-        byte[] n2 = new byte[q2 - ntOff + len + 2];
-        Buffer.BlockCopy(c, ntOff, n2, 0, q2 - ntOff);
-        BitConverter.GetBytes((ushort)len).CopyTo(n2, q2 - ntOff);
-        BitConverter.GetBytes((ushort)typeId).CopyTo(n2, q2 - ntOff + 2);
-        BitConverter.GetBytes((ushort)(newId | 0x8000)).CopyTo(n2, q2 - ntOff + 4);
-        Buffer.BlockCopy(entryName, 0, n2, q2 - ntOff + 6, entryName.Length);
-        if (n2.Length <= ntLen) { Array.Clear(c, ntOff, ntLen); Buffer.BlockCopy(n2, 0, c, ntOff, n2.Length); }
+        byte[] newTable = new byte[ntEnd - ntOff + len + 2];
+        Buffer.BlockCopy(c, ntOff, newTable, 0, ntEnd - ntOff);
+        BitConverter.GetBytes((ushort)len).CopyTo(newTable, ntEnd - ntOff);
+        BitConverter.GetBytes((ushort)typeId).CopyTo(newTable, ntEnd - ntOff + 2);
+        BitConverter.GetBytes((ushort)(newId | 0x8000)).CopyTo(newTable, ntEnd - ntOff + 4);
+        Buffer.BlockCopy(entryName, 0, newTable, ntEnd - ntOff + 6, entryName.Length);
+        if (newTable.Length <= ntLen) { Array.Clear(c, ntOff, ntLen); Buffer.BlockCopy(newTable, 0, c, ntOff, newTable.Length); }
         else
         {
             // The table moves to the end of the file, and its old area is left in place, unused.
-            int pad2 = (c.Length + unit - 1) / unit * unit, big2 = (n2.Length + unit - 1) / unit * unit;
+            int pad2 = (c.Length + unit - 1) / unit * unit, big2 = (newTable.Length + unit - 1) / unit * unit;
             byte[] o2 = new byte[pad2 + big2];
-            Buffer.BlockCopy(c, 0, o2, 0, c.Length); Buffer.BlockCopy(n2, 0, o2, pad2, n2.Length);
+            Buffer.BlockCopy(c, 0, o2, 0, c.Length); Buffer.BlockCopy(newTable, 0, o2, pad2, newTable.Length);
             BitConverter.GetBytes((ushort)(pad2 >> sh)).CopyTo(o2, ntEntry);
             BitConverter.GetBytes((ushort)(big2 >> sh)).CopyTo(o2, ntEntry + 2);
             c = o2;

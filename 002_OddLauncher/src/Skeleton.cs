@@ -30,8 +30,8 @@ public sealed class Skeleton
         for (int i = 0; i < s.NumBalls; i++) s.Sizes[i] = BitConverter.ToUInt16(dll, bhd + 28 + i * 2);
 
         // frame 0 of ODD76 sits at a fixed offset in its resource
-        int bapFile = res[("BDT", "ODD76")].Off;
-        int p = bapFile + 79 + 32604 + 16;
+        int bdt = res[("BDT", "ODD76")].Off;
+        int p = bdt + 79 + 32604 + 16;
         s.Frame0 = new short[s.NumBalls][];
         for (int b = 0; b < s.NumBalls; b++)
         {
@@ -42,15 +42,15 @@ public sealed class Skeleton
 
         // OUT: quoted hex RGB triples; the first triple is skipped
         var (off, len) = res[("OUT", "PAL")];
-        var out_ = Encoding.Latin1.GetString(dll, off, len);
+        var palText = Encoding.Latin1.GetString(dll, off, len);
         // Starting idx at -1 is what skips the first triple. Triples past entry 255 are read but
         // not stored.
         int idx = -1, q = 0;
-        while ((q = out_.IndexOf('\'', q)) >= 0)
+        while ((q = palText.IndexOf('\'', q)) >= 0)
         {
-            int end = out_.IndexOf('\'', q + 1);
+            int end = palText.IndexOf('\'', q + 1);
             if (end < 0) break;
-            var parts = out_[(q + 1)..end].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var parts = palText[(q + 1)..end].Split(' ', StringSplitOptions.RemoveEmptyEntries);
             q = end + 1;
             // Quoted text with fewer than three fields does not advance the palette index.
             if (parts.Length >= 3)

@@ -171,9 +171,9 @@ public static class Tricks
             return tfull.Count - 1;
         }
         var scp = tr[("SCP", tc)];
-        var (script, tactsList) = Scp.Read(tb.AsSpan(scp.Item1, scp.Item2).ToArray());
+        var (script, targetActions) = Scp.Read(tb.AsSpan(scp.Off, scp.Len).ToArray());
         var fres = fr[("SCP", fc)];
-        var facts = Scp.Read(fb.AsSpan(fres.Item1, fres.Item2).ToArray()).Item2;
+        var donorActions = Scp.Read(fb.AsSpan(fres.Off, fres.Len).ToArray()).Actions;
         // Everything the donor's tricks reach through an action operand, and
         // which the target doesn't already have the same, goes with them.
         var block = new HashSet<int>(Block);
@@ -182,15 +182,15 @@ public static class Tricks
         while (stack.Count > 0)
         {
             int k = stack.Pop();
-            foreach (var s in facts[k].Scripts)
+            foreach (var s in donorActions[k].Scripts)
                 foreach (var (kind, at) in Scp.Operands(s))
-                    if (kind == 'a' && s[at] < facts.Count && !block.Contains(s[at])
-                        && !Scp.Same(tactsList[s[at]], facts[s[at]]))
+                    if (kind == 'a' && s[at] < donorActions.Count && !block.Contains(s[at])
+                        && !Scp.Same(targetActions[s[at]], donorActions[s[at]]))
                     { block.Add(s[at]); stack.Push(s[at]); reach.Add(s[at]); }
         }
         foreach (int i in block)
         {
-            var a = facts[i];
+            var a = donorActions[i];
             var n = new Scp.Action { Count = a.Count, From = a.From, To = a.To, Type = a.Type, X = a.X, Flag = a.Flag };
             foreach (var s in a.Scripts)
             {
@@ -201,16 +201,16 @@ public static class Tricks
                     if (kind == 'd') t[at] = (ushort)Sound(t[at]);
                 n.Scripts.Add(t);
             }
-            tactsList[i] = n;
+            targetActions[i] = n;
         }
-        p.Scp = Scp.Write(script, tactsList);
+        p.Scp = Scp.Write(script, targetActions);
         p.Report.Add($"{block.Count} trick actions" + (reach.Count > 0 ? $" (including {reach.Count} they use)" : ""));
         p.SoundsChanged = added.Count > 0;
         foreach (string u in added)
         {
             string key = Path.GetFileNameWithoutExtension(u.Replace('\\', '/')).ToUpperInvariant();
-            if (fr.TryGetValue(("WAV", key), out var w)) p.Wavs.Add((key, fb.AsSpan(w.Item1, w.Item2).ToArray()));
-            else if (frx != null && frx.TryGetValue(("WAV", key), out w)) p.Wavs.Add((key, fxb!.AsSpan(w.Item1, w.Item2).ToArray()));
+            if (fr.TryGetValue(("WAV", key), out var w)) p.Wavs.Add((key, fb.AsSpan(w.Off, w.Len).ToArray()));
+            else if (frx != null && frx.TryGetValue(("WAV", key), out w)) p.Wavs.Add((key, fxb!.AsSpan(w.Off, w.Len).ToArray()));
         }
         if (added.Count > 0) p.Report.Add($"{added.Count} sounds");
         p.Lnz = Props(targetLnz, Text(fb, fr[("LNZ", fc)]), p.Report);
