@@ -21,9 +21,9 @@ public static class BreedFiles
     /// <summary>The breed's code: the name of its TAG resource.</summary>
     public static string CodeOf(string odd)
     {
-        var ne = NeFile.Resources(File.ReadAllBytes(odd));
+        var res = NeFile.Resources(File.ReadAllBytes(odd));
         // Throws if the ODD has no TAG resource.
-        return ne.Keys.First(k => k.Type == "TAG").Id;
+        return res.Keys.First(k => k.Type == "TAG").Id;
     }
 
     /// <summary>What the app offers for a new breed's file name.</summary>

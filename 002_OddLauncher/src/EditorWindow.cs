@@ -843,11 +843,11 @@ public sealed class EditorWindow : Window
     /// <summary>Adds a picture to the breed, and lists it in the Textures block. Returns its number, or -1.</summary>
     public int AddTexture(string gamePath, bool single)
     {
-        int list = -1;
-        // list stays -1 if the edit throws.
+        int index = -1;
+        // index stays -1 if the edit throws.
         Edit("Added " + Path.GetFileNameWithoutExtension(gamePath) + " to this breed's textures.", () =>
-            list = BreedEdits.AddTexture(model, gamePath, single));
-        return list;
+            index = BreedEdits.AddTexture(model, gamePath, single));
+        return index;
     }
 
     private void ChooseTexture()

@@ -100,7 +100,7 @@ public sealed class Egg
     public static Egg FromPicture(string imageFile, Egg baseEgg, Color[] palette)
     {
         // Brightness is the largest channel, not a weighted luminance.
-        static double Lum(Color token) => Math.Max(token.R, Math.Max(token.G, token.B));
+        static double Lum(Color c) => Math.Max(c.R, Math.Max(c.G, c.B));
         BitmapSource raw = BitmapDecoder.Create(new Uri(Path.GetFullPath(imageFile)),
             BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad).Frames[0];
         // Only shrinks, never enlarges: 1024x512 gives 0.25, i.e. 256x128.

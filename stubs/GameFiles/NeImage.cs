@@ -80,7 +80,7 @@ public sealed class NeImage
             if (relocs.Count > 0) { U16(file, relocs.Count); foreach (var r in relocs) file.AddRange(r); }
         }
         var resEntries = new int[Resources.Count * 2];
-        var nameTableAt = (0, 0);
+        var nameTableAt = (Sector: 0, Len: 0);
         if (names != null) { Align(); nameTableAt = (file.Count >> Shift, Sectors(names.Length)); file.AddRange(names); }
         for (int i = 0; i < Resources.Count; i++)
         {
@@ -114,7 +114,7 @@ public sealed class NeImage
             int p = ne + restab;
             Put16(f, p, Shift); p += 2;
             Put16(f, p, 0x800F); Put16(f, p + 2, 1); p += 8;
-            Put16(f, p, nameTableAt.Item1); Put16(f, p + 2, nameTableAt.Item2); Put16(f, p + 4, 0x30); Put16(f, p + 6, 0x8001); p += 12;
+            Put16(f, p, nameTableAt.Sector); Put16(f, p + 2, nameTableAt.Len); Put16(f, p + 4, 0x30); Put16(f, p + 6, 0x8001); p += 12;
             foreach (var (type, items) in types)
             {
                 Put16(f, p, type); Put16(f, p + 2, items.Count); p += 8;
