@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WpfFontFamily = System.Windows.Media.FontFamily;
 
 namespace OddLauncher;
 
@@ -81,7 +80,7 @@ public sealed class EditorWindow : Window
         Title = "Oddballz Breed Editor - " + b.Title + (stock ? " (original breed: save changes as a new breed)" : "");
         Width = 1240; Height = 820; MinWidth = 960; MinHeight = 640;
         Background = new SolidColorBrush(Color.FromRgb(0x2B, 0x1B, 0x4D));
-        FontFamily = new WpfFontFamily("Segoe UI"); FontSize = 13;
+        FontFamily = new FontFamily("Segoe UI"); FontSize = 13;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         skel = Skeleton.Load(BreedStore.GameDir);
@@ -262,7 +261,7 @@ public sealed class EditorWindow : Window
         apply.Margin = new Thickness(0, 8, 0, 0); apply.HorizontalAlignment = HorizontalAlignment.Left;
         text.Children.Add(apply);
         lnzBox.AcceptsReturn = true; lnzBox.AcceptsTab = true;
-        lnzBox.FontFamily = new WpfFontFamily("Consolas"); lnzBox.FontSize = 12;
+        lnzBox.FontFamily = new FontFamily("Consolas"); lnzBox.FontSize = 12;
         lnzBox.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         lnzBox.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
         text.Children.Add(lnzBox);
